@@ -14,6 +14,7 @@
  * libkernel32.so.
  */
 #include <errno.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -78,6 +79,7 @@ static int domain_count;
 static account_t accounts[MAX_ACCOUNTS];
 static int account_count;
 static FILE *db;
+static pthread_mutex_t db_mutex = PTHREAD_MUTEX_INITIALIZER;
 static int policy_handle;
 
 /* Splits line at tabs into at most max fields; returns their number. */
@@ -101,10 +103,12 @@ static void copy(char *to, const char *from)
     snprintf(to, FIELD, "%s", from ? from : "");
 }
 
-/* Opens and locks the database, and reads it; this computer is always there. */
+/* Opens and locks the database (against other threads and processes), and reads it; this computer
+   is always there. */
 static void db_load(void)
 {
     char line[4096], *f[10];
+    pthread_mutex_lock(&db_mutex);
     memset(domains, 0, sizeof domains);
     gethostname(domains[0].netbios, FIELD - 1);
     domain_count = 1;
@@ -146,8 +150,10 @@ static void db_load(void)
 /* Writes the database back when it changed, then unlocks and closes it. */
 static void db_close(int changed)
 {
-    if (!db)
+    if (!db) {
+        pthread_mutex_unlock(&db_mutex);
         return;
+    }
     if (changed) {
         rewind(db);
         fprintf(db, "computer\t%s\t%d\t%d\n", domains[0].sid, domains[0].min_length, domains[0].threshold);
@@ -166,6 +172,7 @@ static void db_close(int changed)
     }
     fclose(db);
     db = NULL;
+    pthread_mutex_unlock(&db_mutex);
 }
 
 /* UTF-16 to UTF-8 (the Basic Multilingual Plane), into a buffer of FIELD bytes. */

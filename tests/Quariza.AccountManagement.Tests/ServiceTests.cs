@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -18,7 +17,6 @@ namespace Quariza.AccountManagement.Tests
     public class ServiceTests
     {
         private AccountDatabase m_Database = new AccountDatabase();
-        private AppDomain m_Service;
         private String m_TraceFile = Path.GetTempFileName();
 
         static ServiceTests()
@@ -46,8 +44,7 @@ namespace Quariza.AccountManagement.Tests
             AppDomainSetup setup = new AppDomainSetup();
             setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
             setup.ConfigurationFile = configFile;
-            m_Service = AppDomain.CreateDomain( "AccountManagementService:" + port, null, setup );
-            m_Service.DoCallBack( AccountManagementService.Start );
+            AppDomain.CreateDomain( "AccountManagementService:" + port, null, setup ).DoCallBack( AccountManagementService.Start );
             return (AccountManagerController)Activator.GetObject( typeof( AccountManagerController ), "tcp://127.0.0.1:" + port + "/AccountManagerController.rem" );
         }
 
@@ -131,7 +128,6 @@ namespace Quariza.AccountManagement.Tests
         {
             AccountManagerController controller = StartService( config => { } );
             controller.GetUserFullName( "QUARIZA", "jsmith" );
-            m_Service.DoCallBack( () => Trace.Flush() );
             using ( StreamReader reader = new StreamReader( new FileStream( m_TraceFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) ) )
             {
                 String trace = reader.ReadToEnd();

@@ -247,15 +247,10 @@ static account_t *find_account(domain_t *d, const char *name)
     return NULL;
 }
 
-static domain_t *domain_of(account_t *a)
-{
-    return strcmp(a->domain, ".") ? find_domain(a->domain) : &domains[0];
-}
-
 /* Sub-authorities of the account's SID (S-1-5-21-...-RID), after its identifier authority. */
 static int account_sid(account_t *a, uint32_t *sub, uint64_t *authority)
 {
-    domain_t *d = domain_of(a);
+    domain_t *d = find_domain(a->domain);
     char prefix[FIELD];
     int n = 0;
     if (!d || strncmp(d->sid, "S-1-", 4))
@@ -407,7 +402,7 @@ DWORD NetUserSetInfo(const WCHAR *servername, const WCHAR *username, DWORD level
         a->flags = u->flags;
     } else if (!status && level == 1003) {
         const char *password = ((const USER_INFO_1003 *)buf)->password;
-        if ((int)strlen(password) < domain_of(a)->min_length)
+        if ((int)strlen(password) < find_domain(a->domain)->min_length)
             status = NERR_PasswordTooShort;
         else
             copy(a->password, password);
@@ -434,7 +429,7 @@ DWORD NetUserChangePassword(const WCHAR *domainname, const WCHAR *username, cons
     narrow(newpassword, FIELD, new_password);
     if (!status && strcmp(a->password, old_password))
         status = ERROR_INVALID_PASSWORD;
-    else if (!status && (int)strlen(new_password) < domain_of(a)->min_length)
+    else if (!status && (int)strlen(new_password) < find_domain(a->domain)->min_length)
         status = NERR_PasswordTooShort;
     if (!status) {
         copy(a->password, new_password);
@@ -514,7 +509,7 @@ int LookupAccountName(const WCHAR *systemname, const WCHAR *accountname, unsigne
     int n = a ? account_sid(a, sub, &authority) : 0;
     int error = !n ? ERROR_NONE_MAPPED : 0;
     if (!error) {
-        domain_t *d = domain_of(a);
+        domain_t *d = find_domain(a->domain);
         DWORD need_sid = 8 + 4 * n, need_domain = strlen(d->netbios) + 1;
         if (!sid || *sid_size < need_sid || !domain_name || *domain_size < need_domain) {
             error = ERROR_INSUFFICIENT_BUFFER;

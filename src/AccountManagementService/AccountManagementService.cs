@@ -49,6 +49,11 @@ namespace Quariza.AccountManagement
                         hostType = HostType.COM;
                         constructionString = accountManager.ProgId;
                     }
+                    if ( accountManager.Active && string.Compare( accountManager.System, "DotNet" ) == 0 )
+                    {
+                        hostType = HostType.DotNET;
+                        constructionString = accountManager.Type + ", " + accountManager.Assembly;
+                    }
                 }
                 if ( Tracer != null )
                 {

@@ -1,8 +1,9 @@
 // Stand-in for the maker's Quariza.Remoting.Security.SSPI library, which is not available, and for
 // SSPI sign-in itself: the client sink sends the caller's account name as "DOMAIN\user"; the server
-// sink refuses a call without it, hands the caller's identity to the configured
-// IWindowsAuthentication and puts the caller's IServerSecurity in the call context under
-// "SecurityCallContext". No credentials are checked.
+// sink refuses a call without it, hands the caller's Windows identity (under Mono, the account of
+// that name on this machine) to the configured IWindowsAuthentication, makes it the thread's
+// principal and puts the caller's IServerSecurity in the call context under "SecurityCallContext".
+// No credentials are checked.
 using System;
 using System.Collections;
 using System.IO;
@@ -165,10 +166,10 @@ namespace Quariza.Remoting.Security.SSPI
             {
                 throw new RemotingException( "The call was not authenticated" );
             }
-            GenericIdentity identity = new GenericIdentity( caller, "SSPI" );
+            WindowsIdentity identity = new WindowsIdentity( caller.Substring( caller.IndexOf( '\\' ) + 1 ) );
             IPrincipal user;
             m_Authentication.OnAuthenticate( identity, out user );
-            Thread.CurrentPrincipal = user != null ? user : new GenericPrincipal( identity, null );
+            Thread.CurrentPrincipal = user != null ? user : new WindowsPrincipal( identity );
             CallContext.SetData( "SecurityCallContext", new ServerSecurity( caller ) );
             return m_Next.ProcessMessage( sinkStack, requestMsg, requestHeaders, requestStream, out responseMsg, out responseHeaders, out responseStream );
         }

@@ -89,11 +89,23 @@ namespace Quariza.AccountManagement.Tests
         [Fact]
         public void CallerNotInAuthorizedUsersIsUnauthorized()
         {
-            AccountManagerController controller = StartService( config => Set( config, "//AuthorizedUser", "name", @".\someoneelse" ) );
+            AccountManagerController controller = StartService( config =>
+            {
+                Set( config, "//AuthorizedUser", "name", @".\someoneelse" );
+                Set( config, "//AuthorizedLocalGroup", "name", "Track-It! Password Reset Deny" );
+            } );
             AccountManagementException e = Assert.Throws<AccountManagementException>( () => controller.IsAccountLocked( "QUARIZA", "mlocked" ) );
             Assert.Equal( ErrorCode.Unauthorized, e.ErrorCode );
             e = Assert.Throws<AccountManagementException>( () => controller.SendEMailNotification( "jsmith@quariza.local", "Subject", "Body" ) );
             Assert.Equal( ErrorCode.Unauthorized, e.ErrorCode );
+        }
+
+        // Needs the caller in the group <machine>\Track-It! Password Reset Operators (.ci/run adds it).
+        [Fact]
+        public void MemberOfTheAuthorizedGroupIsAuthorized()
+        {
+            AccountManagerController controller = StartService( config => Set( config, "//AuthorizedUser", "name", @".\someoneelse" ) );
+            Assert.Equal( "John Smith", controller.GetUserFullName( "QUARIZA", "jsmith" ) );
         }
 
         [Fact]
@@ -121,6 +133,19 @@ namespace Quariza.AccountManagement.Tests
             AccountManagerController controller = StartService( config => Set( config, "//AccountManager", "active", "yes" ) );
             Assert.True( controller.IsAccountLocked( "QUARIZA", "jsmith" ) );
             Assert.False( controller.IsAccountLocked( "QUARIZA", "mlocked" ) );
+        }
+
+        [Fact]
+        public void ActiveDotNetAccountManagerAnswers()
+        {
+            AccountManagerController controller = StartService( config =>
+            {
+                Set( config, "//AccountManager", "system", "DotNet" );
+                Set( config, "//AccountManager", "assembly", "Quariza.AccountManagement" );
+                Set( config, "//AccountManager", "type", "Quariza.AccountManagement.AccountManager" );
+                Set( config, "//AccountManager", "active", "yes" );
+            } );
+            Assert.Equal( "John Smith", controller.GetUserFullName( "QUARIZA", "jsmith" ) );
         }
 
         [Fact]

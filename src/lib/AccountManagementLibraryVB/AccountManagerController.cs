@@ -54,6 +54,14 @@ namespace Quariza.AccountManagement
                                 }
                                 m_AccountManager = new AccountManager();
                             }
+                            else
+                            {
+                                if ( Tracer != null )
+                                {
+                                    Tracer.TraceVerbose( "Using .NET Account Manager: " + constructionString );
+                                }
+                                m_AccountManager = (IAccountManager)Activator.CreateInstance( Type.GetType( constructionString, true ) );
+                            }
                             break;
                     }
                     TimerCallback timerDelegate = new TimerCallback( ResetRequestCount );
@@ -412,6 +420,7 @@ namespace Quariza.AccountManagement
                 {
                     return true;
                 }
+                bIsAuthorized = Thread.CurrentPrincipal.IsInRole( Environment.MachineName + "\\" + m_AuthorizedGroup );
 
                 return bIsAuthorized;
             }

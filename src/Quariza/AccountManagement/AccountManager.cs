@@ -20,7 +20,7 @@ namespace Quariza.AccountManagement
 			using (MethodTracer traceMethod = (sm_TraceLevel.TraceError ? new MethodTracer(this.GetType(), new StackFrame()) : null))
 			{
 		
-				int result = 2;
+				int result = (int)AuthenticationResult.NotAuthenticated;
 				IntPtr hToken = System.IntPtr.Zero;
 				
 				TraceVerbose(traceMethod, "Domain: " + domainName + " User: " + userName);
@@ -42,14 +42,14 @@ namespace Quariza.AccountManagement
 						WindowsIdentity windowsIdentity = new WindowsIdentity(hToken);
 						System.Security.Principal.WindowsPrincipal principal = new System.Security.Principal.WindowsPrincipal(windowsIdentity);
 						
-						string roleName = System.Environment.MachineName.ToString() + @"\Track-It! Password Reset Deny";
+						string roleName = System.Environment.MachineName + @"\Track-It! Password Reset Deny";
 						if (principal.IsInRole(roleName))
 						{
-							result = 1;
+							result = (int)AuthenticationResult.NotAuthorized;
 						}
 						else
 						{
-							result = 0;
+							result = (int)AuthenticationResult.Success;
 						}
 					}
 					else
@@ -64,7 +64,7 @@ namespace Quariza.AccountManagement
                             }
                         }
 
-                        result = 2;
+                        result = (int)AuthenticationResult.NotAuthenticated;
 					}
 				}
 				catch(Exception e)
@@ -121,7 +121,7 @@ namespace Quariza.AccountManagement
 								//may indicate that the new password validation rules have been broken
 								
 								AccountManagementException ex;
-								if ((iRetVal == 2245) || (iRetVal == 86) || (iRetVal == 1327))
+								if ((iRetVal == (uint)NetAPIErrorCode.NERR_PasswordTooShort) || (iRetVal == (uint)NetAPIErrorCode.ERROR_INVALID_PASSWORD) || (iRetVal == 1327))
 								{
 									ex = new AccountManagementException(ErrorCode.PasswordViolatesPolicy);
 									ex.NetApiErrorCode = (NetAPIErrorCode)iRetVal;
@@ -183,7 +183,7 @@ namespace Quariza.AccountManagement
 									{
 										TraceVerbose(traceMethod, "NetUserSetInfo(1003): " + iRetVal.ToString());
 										AccountManagementException ex;
-										if ((iRetVal == 2245) || (iRetVal == 86) || (iRetVal == 1327))
+										if ((iRetVal == (uint)NetAPIErrorCode.NERR_PasswordTooShort) || (iRetVal == (uint)NetAPIErrorCode.ERROR_INVALID_PASSWORD) || (iRetVal == 1327))
 										{
 											ex = new AccountManagementException(ErrorCode.PasswordViolatesPolicy);
 											ex.NetApiErrorCode = (NetAPIErrorCode)iRetVal;
@@ -957,8 +957,7 @@ namespace Quariza.AccountManagement
 				}
 				catch
 				{
-					DateTime ime = DateTime.Now;
-					randomString = ime.ToUniversalTime().ToString();
+					randomString = DateTime.Now.ToUniversalTime().ToString();
 
 					randomString = randomString.Replace(" ", "");
 					randomString = randomString.Trim();
@@ -1054,7 +1053,7 @@ namespace Quariza.AccountManagement
 						{
 							//Check various bits in the flags UF_ACCOUNTDISABLE, UF_LOCKOUT, UF_PASSWD_CANT_CHANGE
 							UserInfo1 ui = (UserInfo1)Marshal.PtrToStructure(pInfo100,typeof(UserInfo1));
-							AccountStatus = (int)ui.Flags;
+							AccountStatus = ui.Flags;
 
 							if ((ui.Flags & (int)(SDKNTAccountHelper.UserInfo1Flags.UF_ACCOUNTDISABLE | SDKNTAccountHelper.UserInfo1Flags.UF_LOCKOUT | SDKNTAccountHelper.UserInfo1Flags.UF_PASSWD_CANT_CHANGE)) != 0)
 							{
@@ -1111,7 +1110,7 @@ namespace Quariza.AccountManagement
 						if (iRetVal == 0)
 						{
 							UserInfo1 ui = (UserInfo1)Marshal.PtrToStructure(pInfo100,typeof(UserInfo1));
-							AccountStatus = (int)ui.Flags;
+							AccountStatus = ui.Flags;
 					
 							//Check various bits in the flags UF_LOCKOUT, UF_ACCOUNTDISABLE
 							if ( ((ui.Flags & (int)(SDKNTAccountHelper.UserInfo1Flags.UF_LOCKOUT)) == 0 ) ||

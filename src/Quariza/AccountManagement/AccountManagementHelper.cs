@@ -28,13 +28,13 @@ namespace Quariza.AccountManagement
                             strClearName = strClearName.Remove( index, nLength );
                         }
                         IntPtr info = IntPtr.Zero;
-                        int aint = SDKNTAccountHelper.DsGetDcName( null, strClearName, 0, null, 0x80000000 | 0x00000080, out info );
+                        int status = SDKNTAccountHelper.DsGetDcName( null, strClearName, 0, null, 0x80000000 | 0x00000080, out info );
 
                         if ( Tracer != null )
                         {
-                            Tracer.TraceVerbose( "DsGetDcName: " + aint.ToString() );
+                            Tracer.TraceVerbose( "DsGetDcName: " + status.ToString() );
                         }
-                        if ( aint == 0 )
+                        if ( status == 0 )
                         {
                             DOMAIN_CONTROLLER_INFO domainInfo = (DOMAIN_CONTROLLER_INFO)Marshal.PtrToStructure( info, typeof( DOMAIN_CONTROLLER_INFO ) );
                             strClearName = domainInfo.DomainName;

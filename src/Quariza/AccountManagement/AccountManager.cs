@@ -259,7 +259,7 @@ namespace Quariza.AccountManagement
 				uint returnCode = 0;
 				uint winErrorCode = 0;
 
-				accountSid = GetUserAccuntSIDPointer(strDomain, strUser);
+				accountSid = GetUserAccountSIDPointer(strDomain, strUser);
 				
 				if(accountSid != IntPtr.Zero)
 				{
@@ -470,7 +470,7 @@ namespace Quariza.AccountManagement
 		}
 
 
-		public IntPtr GetUserAccuntSIDPointer(string domainName, string userName)
+		public IntPtr GetUserAccountSIDPointer(string domainName, string userName)
 		{
 			using (MethodTracer traceMethod = (sm_TraceLevel.TraceError ? new MethodTracer(this.GetType(), new StackFrame()) : null))
 			{
@@ -537,7 +537,7 @@ namespace Quariza.AccountManagement
 				
 				try
 				{
-					ptrSid = GetUserAccuntSIDPointer(domainName, userName);					
+					ptrSid = GetUserAccountSIDPointer(domainName, userName);					
 					
 					if(SDKNTAccountHelper.ConvertSidToStringSid(ptrSid, ref tempSID) == 0)
 					{
@@ -905,8 +905,8 @@ namespace Quariza.AccountManagement
 				
 					// Generate random number
 					byte[] stream = new byte[size];
-					RNGCryptoServiceProvider rNGCryptoServiceProvider2 = new RNGCryptoServiceProvider();
-					rNGCryptoServiceProvider2.GetBytes(stream);
+					RNGCryptoServiceProvider streamGenerator = new RNGCryptoServiceProvider();
+					streamGenerator.GetBytes(stream);
 				
 					// Define character lists to choose from
 					string[] alpha = new string[] { "a", "b", "c", "d", "e", "f", "g", "h", "i", "j", "k", "l", "m", "n", "o", "p", "q", "r", "s", "t", "u", "v", "w", "x", "y", "z" };
@@ -936,8 +936,8 @@ namespace Quariza.AccountManagement
 						{				
 							//Get A Random Number between 0 and the num of lists in genarray
 							byte[] nextRand = new byte[1];
-							RNGCryptoServiceProvider rNGCryptoServiceProvider = new RNGCryptoServiceProvider();
-							rNGCryptoServiceProvider.GetBytes(nextRand);
+							RNGCryptoServiceProvider indexGenerator = new RNGCryptoServiceProvider();
+							indexGenerator.GetBytes(nextRand);
 							int index = nextRand[0] % genarray.Count;
 						
 							//Get random element from one of the char lists

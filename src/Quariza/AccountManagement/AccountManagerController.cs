@@ -13,7 +13,7 @@ namespace Quariza.AccountManagement
 {
     public class AccountManagerController : MarshalByRefObject
     {
-        private static int m_RequestCount;
+        private static int sm_RequestCount;
         private IAccountManager m_AccountManager;
         private String m_AuthorizedGroup;
         private int m_MaxNumberOfRequests;
@@ -32,7 +32,7 @@ namespace Quariza.AccountManagement
                 {
                     m_AuthorizedGroup = authorizedGroup;
                     m_AuthorizedUsers = authorizedUsers;
-                    m_RequestCount = 0;
+                    sm_RequestCount = 0;
                     m_ResetInterval = interval;
                     m_MaxNumberOfRequests = maxNumberOfRequests;
                     m_RespectPasswordPolicy = respectPasswordPolicyFlag;
@@ -92,7 +92,7 @@ namespace Quariza.AccountManagement
                 }
                 try
                 {
-                    if ( Interlocked.Increment( ref m_RequestCount ) < m_MaxNumberOfRequests )
+                    if ( Interlocked.Increment( ref sm_RequestCount ) < m_MaxNumberOfRequests )
                     {
                         if ( this.IsAuthorized() )
                         {
@@ -134,7 +134,7 @@ namespace Quariza.AccountManagement
                 }
                 try
                 {
-                    if ( Interlocked.Increment( ref m_RequestCount ) < m_MaxNumberOfRequests )
+                    if ( Interlocked.Increment( ref sm_RequestCount ) < m_MaxNumberOfRequests )
                     {
                         if ( this.IsAuthorized() )
                         {
@@ -174,7 +174,7 @@ namespace Quariza.AccountManagement
                 }
                 try
                 {
-                    if ( Interlocked.Increment( ref m_RequestCount ) < m_MaxNumberOfRequests )
+                    if ( Interlocked.Increment( ref sm_RequestCount ) < m_MaxNumberOfRequests )
                     {
                         if ( this.IsAuthorized() )
                         {
@@ -214,7 +214,7 @@ namespace Quariza.AccountManagement
                 }
                 try
                 {
-                    if ( Interlocked.Increment( ref m_RequestCount ) < m_MaxNumberOfRequests )
+                    if ( Interlocked.Increment( ref sm_RequestCount ) < m_MaxNumberOfRequests )
                     {
                         if ( this.IsAuthorized() )
                         {
@@ -254,7 +254,7 @@ namespace Quariza.AccountManagement
                 }
                 try
                 {
-                    if ( Interlocked.Increment( ref m_RequestCount ) < m_MaxNumberOfRequests )
+                    if ( Interlocked.Increment( ref sm_RequestCount ) < m_MaxNumberOfRequests )
                     {
                         if ( this.IsAuthorized() )
                         {
@@ -294,7 +294,7 @@ namespace Quariza.AccountManagement
                 }
                 try
                 {
-                    if ( Interlocked.Increment( ref m_RequestCount ) < m_MaxNumberOfRequests )
+                    if ( Interlocked.Increment( ref sm_RequestCount ) < m_MaxNumberOfRequests )
                     {
                         if ( this.IsAuthorized() )
                         {
@@ -330,7 +330,7 @@ namespace Quariza.AccountManagement
             {
                 try
                 {
-                    if ( Interlocked.Increment( ref m_RequestCount ) < m_MaxNumberOfRequests )
+                    if ( Interlocked.Increment( ref sm_RequestCount ) < m_MaxNumberOfRequests )
                     {
                         if ( this.IsAuthorized() )
                         {
@@ -427,7 +427,7 @@ namespace Quariza.AccountManagement
         }
         private static void ResetRequestCount( Object state )
         {
-            Interlocked.Exchange( ref m_RequestCount, 0 );
+            Interlocked.Exchange( ref sm_RequestCount, 0 );
         }
     }
 }

@@ -13,7 +13,6 @@ namespace Quariza.AccountManagement
 
         public void OnAuthenticate( IIdentity identity, out IPrincipal user )
         {
-            String userName = identity.Name;
             user = null;
         }
     }

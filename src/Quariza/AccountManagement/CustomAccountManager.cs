@@ -24,8 +24,7 @@ namespace Quariza.AccountManagement
 
             parameters.SetValue( 0, domainName );
             parameters.SetValue( 1, userName );
-            Boolean bIsLocked = (Boolean)m_comObject.InvokeMethod( "IsAccountLocked", parameters );
-            return bIsLocked;
+            return (Boolean)m_comObject.InvokeMethod( "IsAccountLocked", parameters );
         }
         public void ResetPassword( String domainName, String userName, String newPassword, Boolean respectPasswordPolicy )
         {

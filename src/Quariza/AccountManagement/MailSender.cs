@@ -253,11 +253,11 @@ namespace Quariza.AccountManagement
 				{
 					TraceVerbose( Tracer, "Using Extended MAPI Methodology");
 					TISMTPSender.MAPISender mail = new TISMTPSender.MAPISenderClass() ;
-					mail.UseDefaultProfile=(true);
-					mail.Recipient=(FRecipient);
-					mail.Password=(FPassword);
-					mail.Body =(FMessageText);
-					mail.Subject = (FSubject);
+					mail.UseDefaultProfile = true;
+					mail.Recipient = FRecipient;
+					mail.Password = FPassword;
+					mail.Body = FMessageText;
+					mail.Subject = FSubject;
 					mail.Send();
 					retVal = true;
 				}
